@@ -520,7 +520,7 @@ public partial class MainWindow : Window
 
     void OnGoLogin(object s, RoutedEventArgs e) => Show("login");
 
-    public void GoLogin(string email, string? note = null, bool byPassword = true)
+    public void GoLogin(string? email = null, string? note = null, bool byPassword = true)
     {
         Login.Prefill(email, note, byPassword);
         Show("login");

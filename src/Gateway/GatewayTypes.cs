@@ -163,3 +163,135 @@ public sealed class CancelOrderResponse
     /// </summary>
     [JsonPropertyName("points_returned")] public long PointsReturned { get; set; }
 }
+
+/// 站内消息的一条。
+public sealed class MessageItem
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("title")] public string Title { get; set; } = "";
+    [JsonPropertyName("body")] public string? Body { get; set; }
+    [JsonPropertyName("read")] public bool Read { get; set; }
+    [JsonPropertyName("created_ms")] public long CreatedMs { get; set; }
+}
+
+/// 客服线程里的一条；Staff = 客服说的。
+public sealed class SupportMessage
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("body")] public string Body { get; set; } = "";
+    [JsonPropertyName("staff")] public bool Staff { get; set; }
+    [JsonPropertyName("created_ms")] public long CreatedMs { get; set; }
+}
+
+public sealed class PublicPlanView
+{
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}
+
+/// 积分流水的一行；Points 有正有负。
+public sealed class StatementRow
+{
+    [JsonPropertyName("at_ms")] public long AtMs { get; set; }
+    [JsonPropertyName("points")] public long Points { get; set; }
+    [JsonPropertyName("note")] public string Note { get; set; } = "";
+}
+
+/// GET /v1/me。流量以字节计，时间都是 Unix 毫秒；TrafficLimit 为 0 = 不限流量。
+public sealed class AccountView
+{
+    [JsonPropertyName("email")] public string Email { get; set; } = "";
+    [JsonPropertyName("email_verified")] public bool? EmailVerified { get; set; }
+    [JsonPropertyName("plan_code")] public string? PlanCode { get; set; }
+    [JsonPropertyName("plan_name")] public string? PlanName { get; set; }
+    [JsonPropertyName("expires_ms")] public long ExpiresMs { get; set; }
+    [JsonPropertyName("device_limit")] public int DeviceLimit { get; set; }
+    [JsonPropertyName("traffic_limit")] public long TrafficLimit { get; set; }
+    [JsonPropertyName("traffic_used")] public long TrafficUsed { get; set; }
+    [JsonPropertyName("traffic_reset_at")] public long TrafficResetAt { get; set; }
+    [JsonPropertyName("unread_messages")] public int UnreadMessages { get; set; }
+    [JsonPropertyName("unread_support")] public int UnreadSupport { get; set; }
+    [JsonPropertyName("trial_armed")] public bool TrialArmed { get; set; }
+    [JsonPropertyName("trial_ends_ms")] public long TrialEndsMs { get; set; }
+    [JsonPropertyName("dedicated_exit")] public DedicatedExitView? DedicatedExit { get; set; }
+}
+
+/// 专属出口。Strict = 专属出口断了就停下，不换公共线路。
+public sealed class DedicatedExitView
+{
+    [JsonPropertyName("ip")] public string Ip { get; set; } = "";
+    [JsonPropertyName("country")] public string? Country { get; set; }
+    [JsonPropertyName("country_label")] public string? CountryLabel { get; set; }
+    [JsonPropertyName("strict")] public bool Strict { get; set; }
+}
+
+/// GET /v1/plans。
+public sealed class PlansResponse
+{
+    [JsonPropertyName("plans")] public PlanView[]? Plans { get; set; }
+    [JsonPropertyName("traffic_packs")] public TrafficPackView[]? TrafficPacks { get; set; }
+    [JsonPropertyName("pay_methods")] public PayMethodView[]? PayMethods { get; set; }
+}
+
+/// 一档套餐的一个周期。Code 如 "basic-month"；Tier: basic / pro / dedicated。
+public sealed class PlanView
+{
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("tier")] public string Tier { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("months")] public int Months { get; set; }
+    [JsonPropertyName("price_cents")] public long PriceCents { get; set; }
+    [JsonPropertyName("perks")] public string[]? Perks { get; set; }
+    [JsonPropertyName("buyable")] public bool Buyable { get; set; }
+    /// 买不了的原因（如这档线路没有空位），null = 能买。
+    [JsonPropertyName("blocked")] public string? Blocked { get; set; }
+}
+
+public sealed class TrafficPackView
+{
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("gb")] public int Gb { get; set; }
+    [JsonPropertyName("amount_cents")] public long AmountCents { get; set; }
+
+    /// 付款页只认 PlanView：流量包当成一个 0 个月的「套餐」去付。
+    public PlanView AsPlan() => new()
+    {
+        Code = Code, Tier = "pack", Name = $"{Gb} GB 流量包", Months = 0, PriceCents = AmountCents, Buyable = true,
+    };
+}
+
+/// 支付方式：alipay / card / usdt。
+public sealed class PayMethodView
+{
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("label")] public string Label { get; set; } = "";
+    [JsonPropertyName("currency")] public string Currency { get; set; } = "";
+}
+
+public sealed class DevicesResponse
+{
+    [JsonPropertyName("devices")] public DeviceView[]? Devices { get; set; }
+}
+
+/// 账号下的一台设备；Current = 就是这台。
+public sealed class DeviceView
+{
+    [JsonPropertyName("device_id")] public string DeviceId { get; set; } = "";
+    [JsonPropertyName("label")] public string? Label { get; set; }
+    [JsonPropertyName("model")] public string? Model { get; set; }
+    [JsonPropertyName("platform")] public string? Platform { get; set; }
+    [JsonPropertyName("app_version")] public string? AppVersion { get; set; }
+    [JsonPropertyName("last_seen_ms")] public long LastSeenMs { get; set; }
+    [JsonPropertyName("current")] public bool Current { get; set; }
+}
+
+/// 一张订单。Status: pending / paid / cancelled。PayUrl 和 Address 二选一（USDT 给地址）。
+public sealed class OrderView
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("status")] public string Status { get; set; } = "pending";
+    [JsonPropertyName("pay_url")] public string? PayUrl { get; set; }
+    [JsonPropertyName("address")] public string? Address { get; set; }
+    [JsonPropertyName("amount_text")] public string? AmountText { get; set; }
+    [JsonPropertyName("quote")] public QuoteView Quote { get; set; } = new();
+}

@@ -44,7 +44,7 @@ public partial class DeviceFullWindow : Window
         LeftLabel = DeviceUi.Name(will.Label, null, will.Platform);
         var plan = string.IsNullOrWhiteSpace(full.Plan) ? "你的套餐" : full.Plan;
         FirstHead.Text = $"这个账号已经在 {full.Limit} 台设备上登录";
-        FirstBody.Text = $"{plan}可以同时在 {full.Limit} 台设备上用。在{DeviceUi.ThisDeviceLabel}登录后，最久没用的那台会先退出：";
+        FirstBody.Text = $"{plan}可以同时在 {full.Limit} 台设备上用。在{DeviceUi.ThisOne}登录后，最久没用的那台会先退出：";
 
         WillIcon.Data = (Geometry)FindResource(DeviceUi.IconKey(will.Platform));
         WillName.Text = LeftLabel;

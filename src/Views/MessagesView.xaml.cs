@@ -106,3 +106,12 @@ public partial class MessagesView : UserControl
         },
     };
 }
+
+/// 消息列表的一行；Dot 是未读圆点（已读时透明）。
+public sealed class MessageRowVm
+{
+    public string Title { get; init; } = "";
+    public string Body { get; init; } = "";
+    public string When { get; init; } = "";
+    public System.Windows.Media.Brush? Dot { get; init; }
+}

@@ -26,3 +26,17 @@ public sealed class PayTabVm
     public string Currency { get; init; } = "";
     public string Glyph { get; init; } = "";
 }
+
+public partial class PlansView : System.Windows.Controls.UserControl
+{
+    public PlansView()
+    {
+        InitializeComponent();
+    }
+
+    public static RalveMex.Gateway.PlansResponse DemoPlans() => new();
+    public Task DemoSelectAsync(string tier, int months) => Task.CompletedTask;
+    public Task DemoCheckoutAsync(string code) => Task.CompletedTask;
+    public Task DemoUpgradeAsync() => Task.CompletedTask;
+    public Task DemoPayAsync() => Task.CompletedTask;
+}

@@ -120,7 +120,7 @@ public partial class ResetView : UserControl
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
             await AppState.Current.ResetPasswordAsync(email, code, secret);
             if (Window.GetWindow(this) is MainWindow m)
-                m.GoLogin(email, hint: "密码改好了，用新密码登录。");
+                m.GoLogin(email, note: "密码改好了，用新密码登录。");
         }
         catch (IpcException ex)
         { Fail(string.IsNullOrWhiteSpace(ex.Message) ? ex.Code : ex.Message); }

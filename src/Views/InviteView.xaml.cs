@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using RalveMex.Gateway;
+using RalveMex.Ipc;
+
+namespace RalveMex.Views;
+
+public partial class InviteView : UserControl
+{
+    public InviteView()
+    {
+        InitializeComponent();
+    }
+
+}
