@@ -18,8 +18,8 @@ public sealed partial class AppState
             State = "connected", LoggedIn = true, Email = "u8391@example.com", SvcVersion = "2.4.0",
             Device = "d-this", NodeId = "hk-1", NodeLabel = "香港 01", Protocol = "wg",
             ExitIp = "203.0.113.24", ExitRegion = "HK", ExitLabel = "香港", RttMs = 38, Mode = "all",
-            Since = Ms(TimeSpan.FromMinutes(42)), ProtectOn = true, ProtectMode = ProtectCopy.ModeVpn,
-            ProtectActive = true, ProtectToday = 3, Guarding = true,
+            // 实时保护先关着：--screen protect-first 要从「开启」那一步走起，打开后下面的演示记录才显示。
+            Since = Ms(TimeSpan.FromMinutes(42)), ProtectMode = ProtectCopy.ModeVpn,
         };
         Nodes =
         [
@@ -85,6 +85,8 @@ public sealed partial class AppState
             s.RttMs = n.RttMs;
         }
         s.ProtectActive = s.ProtectOn && (s.ProtectMode == ProtectCopy.ModeAlways || state == "connected");
+        s.Guarding = s.ProtectActive;
+        s.ProtectToday = _demoProtect.Week is { Count: 7 } w ? w[6] : 0;
         Status = s;
     }
 
