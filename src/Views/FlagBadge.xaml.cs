@@ -1,7 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using RalveMex.Gateway;
-using RalveMex.Ipc;
 
 namespace RalveMex.Views;
 
@@ -12,5 +9,10 @@ public partial class FlagBadge : UserControl
         InitializeComponent();
     }
 
-    public string Iso { get; set; } = "";
+    /// 两个字母的国家代码，比如 "JP"；随时改随时显示。
+    public string Iso
+    {
+        get => Letters.Text;
+        set => Letters.Text = value;
+    }
 }

@@ -239,7 +239,11 @@ public partial class MeView : UserControl
             return;
         }
 
-        await AppState.Current.LogoutAsync();
+        try { await AppState.Current.LogoutAsync(); }
+        catch (Exception ex)
+        {
+            MessageBox.Show(Window.GetWindow(this), ex is IpcException ? ex.Message : "连不上加速服务。", "退出登录");
+        }
     }
 
     private void OnGoLogin(object sender, RoutedEventArgs e)
