@@ -98,6 +98,7 @@ public partial class ResetView : UserControl
           // while throttled.
           if (ex.Message.Contains("太频繁") || ex.Message.Contains("429")) StartCooldown(); }
         catch (OperationCanceledException) { Fail("等太久了 —— 换个网络再试试。"); }
+        catch { Fail("连不上加速服务。它可能没在运行。"); }
         finally { Busy(false); }
     }
 
@@ -125,6 +126,7 @@ public partial class ResetView : UserControl
         catch (IpcException ex)
         { Fail(string.IsNullOrWhiteSpace(ex.Message) ? ex.Code : ex.Message); }
         catch (OperationCanceledException) { Fail("等太久了 —— 换个网络再试试。"); }
+        catch { Fail("连不上加速服务。它可能没在运行。"); }
         finally { Busy(false); }
     }
 
