@@ -235,7 +235,7 @@ public partial class MainWindow : Window
     void OnMinimize(object s, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     void OnMaximize(object s, RoutedEventArgs e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
     void OnClose(object s, RoutedEventArgs e) => Close();
-    void OnRenew(object s, RoutedEventArgs e) => NavPlans.IsChecked = true;
+    void OnRenew(object s, RoutedEventArgs e) => GoPlans();
     public void GoRoutes() => NavRoutes.IsChecked = true;
 
     protected override void OnPreviewKeyDown(KeyEventArgs e)
