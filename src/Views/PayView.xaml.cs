@@ -175,7 +175,7 @@ public partial class PayView : UserControl
         return new()
         {
             Id = "demo", Address = "TQ7demoAddr5x8Jw2kVb9R3nYp4LmZs6Hc", Quote = q,
-            AmountText = UsdText.Bare(q.PriceCents - q.PointsUsed).TrimStart('$') + " USDT",
+            AmountText = UsdText.Bare(q.PriceCents).TrimStart('$') + " USDT",
         };
     }
 

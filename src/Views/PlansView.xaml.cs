@@ -214,12 +214,13 @@ public partial class PlansView : System.Windows.Controls.UserControl
     // 演示报价；pts 标记时用上积分（1 积分抵 1 美分）。
     internal static QuoteView DemoQuote(PlanView p)
     {
-        var pts = AppState.Current.DemoFlags.Contains("pts");
+        // 和服务的报价一样：PriceCents 是用过积分之后的实付（1 积分抵 1 美分）。
+        var used = AppState.Current.DemoFlags.Contains("pts") ? Math.Min(1200, p.PriceCents) : 0;
         return new()
         {
-            PlanCode = p.Code, ListCents = p.PriceCents, PriceCents = p.PriceCents,
+            PlanCode = p.Code, ListCents = p.PriceCents, PriceCents = p.PriceCents - used,
             BonusDays = p.Months == 12 ? 30 : 0,
-            PointsAvailable = pts ? 1200 : 0, PointsUsed = pts ? Math.Min(1200, p.PriceCents) : 0,
+            PointsAvailable = used > 0 ? 1200 : 0, PointsUsed = used,
         };
     }
 
