@@ -27,6 +27,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     SynchronizationContext? _ui;
     IpcClient? _ipc;
     bool _statusSeen, _evictRaised;
+    readonly object _statusLock = new();
 
     public bool Demo { get; private set; }
     public HashSet<string> DemoFlags { get; } = new();
@@ -137,6 +138,12 @@ public sealed partial class AppState : INotifyPropertyChanged
     }
 
     void ApplyStatus(Status s)
+    {
+        // 没有界面线程（测试里）时，回复和事件会在两个线程上同时到：一次只处理一个。
+        lock (_statusLock) ApplyStatusLocked(s);
+    }
+
+    void ApplyStatusLocked(Status s)
     {
         // 第一次拿到状态时旧状态当 ""：启动时不响提示音。
         var prev = _statusSeen ? Status.State : "";
