@@ -53,7 +53,7 @@ public partial class App : Application
         AppState.Current.ProtectBlocked += b =>
         {
             if (!_notifyGate.Allow(b.Site, DateTime.UtcNow)) return;
-            _tray.ShowBalloonTip(5000, $"已拦下一个{ProtectCopy.CategoryName(b.Cat)}网站", b.Site, Forms.ToolTipIcon.Info);
+            _tray.ShowBalloonTip(5000, $"已拦下：{ProtectCopy.CategoryName(b.Cat)}", b.Site, Forms.ToolTipIcon.Info);
         };
     }
 

@@ -83,11 +83,29 @@ public sealed partial class AppState
             s.NodeId = n.Id;
             s.NodeLabel = n.Label;
             s.RttMs = n.RttMs;
+            s.ExitIp = "203.0.113." + (24 + Array.IndexOf(Nodes, n));
+            s.ExitRegion = n.Iso;
+            s.ExitLabel = n.Label;
         }
+        if (state == "idle") s.ExitIp = s.ExitRegion = s.ExitLabel = null;
         s.ProtectActive = s.ProtectOn && (s.ProtectMode == ProtectCopy.ModeAlways || state == "connected");
         s.Guarding = s.ProtectActive;
         s.ProtectToday = _demoProtect.Week is { Count: 7 } w ? w[6] : 0;
         Status = s;
+    }
+
+    /// 演示里退出登录：断开、显示未登录。
+    void DemoSignOut()
+    {
+        Status.LoggedIn = false;
+        Status.Email = null;
+        DemoSetState("idle", null);
+    }
+
+    /// 演示里登录、注册：退出过就重新填上演示数据。
+    void DemoSignIn()
+    {
+        if (!LoggedIn) FillDemo();
     }
 
     ProtectView DemoProtect(ProtectArg a)

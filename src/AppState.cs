@@ -178,17 +178,18 @@ public sealed partial class AppState : INotifyPropertyChanged
 
     public async Task LoginAsync(string email, string password)
     {
-        if (Demo) { SetDeviceFull(DemoDeviceFull()); return; }
+        if (Demo) { DemoSignIn(); SetDeviceFull(DemoDeviceFull()); return; }
         await AfterLoginAsync(await CallAsync(Cmd.Login, new { email, password }));
     }
 
     /// 给邮箱发登录验证码；返回这个邮箱是不是新的（输完验证码会建号）。
     public async Task<bool> LoginCodeAsync(string email)
-        => NewAccount(await CallAsync(Cmd.LoginCode, new { email }));
+        => !Demo && NewAccount(await CallAsync(Cmd.LoginCode, new { email }));
 
     /// 用验证码登录（新邮箱就此建号）；返回是不是新账号。
     public async Task<bool> LoginWithCodeAsync(string email, string code, string? invite)
     {
+        if (Demo) { DemoSignIn(); return false; }
         var data = await CallAsync(Cmd.Login, new { email, code, invite });
         await AfterLoginAsync(data);
         return NewAccount(data);
@@ -212,19 +213,25 @@ public sealed partial class AppState : INotifyPropertyChanged
     }
 
     public Task RegisterCodeAsync(string email, CancellationToken ct = default)
-        => CallAsync(Cmd.RegisterCode, new { email }, ct);
+        => Demo ? Task.CompletedTask : CallAsync(Cmd.RegisterCode, new { email }, ct);
 
-    public Task RegisterAsync(string email, string password, string code, string? invite, CancellationToken ct = default)
-        => CallAsync(Cmd.Register, new { email, password, code, invite = string.IsNullOrEmpty(invite) ? null : invite }, ct);
+    /// 注册即登录：成功后像登录一样拉一次账号。
+    public async Task RegisterAsync(string email, string password, string code, string? invite, CancellationToken ct = default)
+    {
+        if (Demo) { DemoSignIn(); return; }
+        await CallAsync(Cmd.Register, new { email, password, code, invite = string.IsNullOrEmpty(invite) ? null : invite }, ct);
+        await RefreshAccountAsync();
+    }
 
-    public Task ForgotAsync(string email) => CallAsync(Cmd.Forgot, new { email });
+    public Task ForgotAsync(string email) => Demo ? Task.CompletedTask : CallAsync(Cmd.Forgot, new { email });
 
     public Task ResetPasswordAsync(string email, string code, string password)
-        => CallAsync(Cmd.Reset, new { email, code, password });
+        => Demo ? Task.CompletedTask : CallAsync(Cmd.Reset, new { email, code, password });
 
     public async Task LogoutAsync()
     {
         await CallStatusAsync(Cmd.Logout);
+        if (Demo) DemoSignOut();
         Account = null;
         Nodes = [];
         Referral = null;

@@ -54,7 +54,8 @@ public partial class MainWindow : Window
             await Task.Delay(TimeSpan.FromSeconds(8));
             await AppState.Current.RefreshUpdateAsync();
         };
-        AppState.Current.ProtectOnNotice += Toast;
+        // 排在保护页自己的「已开启」之后，留在屏幕上的是这条提示
+        AppState.Current.ProtectOnNotice += msg => Dispatcher.BeginInvoke(DispatcherPriority.Background, () => Toast(msg));
         accountPoll.Start();
         AppState.Current.EvictedOut += ev =>
         {

@@ -114,11 +114,12 @@ public partial class HomeView : UserControl
 
     async void OnConnect(object sender, RoutedEventArgs e)
     {
-        if (_busy || Win?.RequireLogin() != true) return;
+        if (_busy) return;
         var st = AppState.Current;
         var s = st.Status;
         // 断开前记下，演示模式会改同一个 Status 对象
         bool off = s.State is "idle" or "failed", wasLive = Live(s.State), on = s.ProtectOn;
+        if (off && Win?.RequireLogin() != true) return;
         var mode = s.ProtectMode ?? ProtectCopy.ModeVpn;
         _busy = true;
         ErrLine.Text = "";

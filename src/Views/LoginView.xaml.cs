@@ -150,11 +150,13 @@ public partial class LoginView : UserControl
 
     // ---- 共用 ----
 
-    /// 登上了：设备满了先让人看一眼，再回主页；toast 在主页上显示。
+    /// 登上了：设备满了先让人看一眼，再回主页；toast 在主页上显示（换一台退出时说是哪台）。
     void Done(string? toast)
     {
+        Note.Text = "";
         if (Window.GetWindow(this) is not MainWindow m) return;
-        if (AppState.Current.LastDeviceFull is { } df) DeviceFullWindow.Ask(m, df);
+        if (AppState.Current.LastDeviceFull is { } df && DeviceFullWindow.Ask(m, df) is { LeftNow: true } w)
+            toast = $"已让「{w.LeftLabel}」退出登录。" + toast;
         m.GoHome();
         if (toast is not null) m.Toast(toast);
     }

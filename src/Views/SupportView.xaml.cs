@@ -88,7 +88,7 @@ public partial class SupportView : UserControl
     }
 
     static string Say(Exception ex) => ex is IpcException ie
-        ? (ie.Code == "auth_required" ? "请先登录。" : ie.Message)
+        ? (ie.Code == ErrCode.AuthRequired ? "请先登录。" : ie.Message)
         : "连不上加速服务。";
 
     static SupportMessage[] Demo() =>

@@ -11,6 +11,8 @@ namespace RalveMex.Views;
 /// 演示模式不调服务，按顺序往下走。
 public partial class VerifyEmailWindow : Window
 {
+    string? _retry;   // 重试回到哪一步：填码失败回填码（已发的码还有效），发码失败回发码
+
     public VerifyEmailWindow()
     {
         InitializeComponent();
@@ -62,11 +64,12 @@ public partial class VerifyEmailWindow : Window
         });
     }
 
-    void OnRetry(object sender, RoutedEventArgs e) => Go(null);
+    void OnRetry(object sender, RoutedEventArgs e) => Go(_retry);
 
     async Task Run(Button b, string next, Func<Task> call)
     {
         b.IsEnabled = false;
+        _retry = next == "done" ? "code" : null;
         try
         {
             if (!AppState.Current.Demo) await call();

@@ -87,6 +87,7 @@ public sealed class JobTests
         Assert.Equal((ErrCode.BadInvite, "这个邀请码不存在，检查一下或者先空着"), (bad.Code, bad.Message));
 
         await s.App.RegisterAsync("me@example.com", "long-enough", code, null);
+        Assert.Equal("me@example.com", s.App.Account?.Email);
         await s.App.RefreshAsync();
         Assert.Equal("me@example.com", s.App.Status.Email);
 
