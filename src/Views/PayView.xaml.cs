@@ -28,7 +28,6 @@ public partial class PayView : UserControl
         _plan = plan;
         _methods = methods;
         PlanName.Text = plan.Months > 0 ? $"{plan.Name} · {PlansView.PeriodName(plan.Months)}" : plan.Name;
-        PlanPrice.Text = UsdText.Of(plan.PriceCents);
         Select(methods.FirstOrDefault()?.Code ?? "");
         Reset();
         Note.Text = methods.Length == 0 ? "暂时没有可用的支付方式。" : "";
@@ -46,6 +45,7 @@ public partial class PayView : UserControl
     void Reset()
     {
         _order = null;
+        PlanPrice.Text = UsdText.Of(_plan!.PriceCents);
         Tabs.IsEnabled = true;
         PayBtn.Visibility = Visibility.Visible;
         PayBtn.IsEnabled = _methods.Length > 0;
@@ -102,6 +102,7 @@ public partial class PayView : UserControl
     void ShowOrder(OrderView o)
     {
         _order = o;
+        PlanPrice.Text = UsdText.Of(o.Quote.CashCents);   // 下了单就显示实付（积分、升级都算进去了）
         Tabs.IsEnabled = false;
         PayBtn.Visibility = Visibility.Collapsed;
         CancelBtn.Visibility = Visibility.Visible;
@@ -172,10 +173,11 @@ public partial class PayView : UserControl
     static OrderView DemoOrder(PlanView plan)
     {
         var q = PlansView.DemoQuote(plan);
+        q.CashCents = q.PriceCents - q.PointsUsed;
         return new()
         {
             Id = "demo", Address = "TQ7demoAddr5x8Jw2kVb9R3nYp4LmZs6Hc", Quote = q,
-            AmountText = UsdText.Bare(q.PriceCents).TrimStart('$') + " USDT",
+            AmountText = UsdText.Bare(q.CashCents).TrimStart('$') + " USDT",
         };
     }
 

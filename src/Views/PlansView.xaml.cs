@@ -167,7 +167,8 @@ public partial class PlansView : System.Windows.Controls.UserControl
         if (q.PointsUsed > 0) Line($"使用积分 {q.PointsUsed}（可用 {q.PointsAvailable}）");
         if (q.BonusDays > 0) Line($"另送 {q.BonusDays} 天");
         if (!string.IsNullOrEmpty(q.InviteNote)) Line(q.InviteNote);
-        CoTotal.Text = "合计 " + UsdText.Of(q.PriceCents);
+        // 报价的 PriceCents 是积分前的价；实付要减去用掉的积分（1 积分抵 1 美分）
+        CoTotal.Text = "合计 " + UsdText.Of(q.PriceCents - q.PointsUsed);
     }
 
     void Line(string text) => CoLines.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) });
@@ -214,13 +215,12 @@ public partial class PlansView : System.Windows.Controls.UserControl
     // 演示报价；pts 标记时用上积分（1 积分抵 1 美分）。
     internal static QuoteView DemoQuote(PlanView p)
     {
-        // 和服务的报价一样：PriceCents 是用过积分之后的实付（1 积分抵 1 美分）。
-        var used = AppState.Current.DemoFlags.Contains("pts") ? Math.Min(1200, p.PriceCents) : 0;
+        var pts = AppState.Current.DemoFlags.Contains("pts");
         return new()
         {
-            PlanCode = p.Code, ListCents = p.PriceCents, PriceCents = p.PriceCents - used,
+            PlanCode = p.Code, ListCents = p.PriceCents, PriceCents = p.PriceCents,
             BonusDays = p.Months == 12 ? 30 : 0,
-            PointsAvailable = used > 0 ? 1200 : 0, PointsUsed = used,
+            PointsAvailable = pts ? 1200 : 0, PointsUsed = pts ? Math.Min(1200, p.PriceCents) : 0,
         };
     }
 

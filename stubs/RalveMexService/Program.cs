@@ -19,7 +19,7 @@ while (Console.ReadLine() is { } line)
     switch (w)
     {
         case ["block", var site, var cat] when int.TryParse(cat, out var c):
-            Console.WriteLine(svc.Block(site, c) ? "已拦下" : "实时保护没在工作，没有拦");
+            Console.WriteLine(svc.Block(site, c) ? "已拦下" : "没有拦：实时保护没在工作，或者这个网站放行过");
             break;
         case ["evict", var reason, .. var by]:
             svc.Evict(reason, string.Join(' ', by));

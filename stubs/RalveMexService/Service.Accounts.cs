@@ -75,8 +75,8 @@ public sealed partial class Service
         if (_codes.TryGetValue(key, out var old) && DateTime.UtcNow - old.At < TimeSpan.FromSeconds(60))
             throw new IpcException(ErrCode.BadArg, "太频繁了，过一会儿再试");
         var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
-        // 没发出去的也记一笔（一个永远对不上的码），好让「太频繁」对任何邮箱都一样。
-        _codes[key] = (deliver ? code : "-", DateTime.UtcNow);
+        // 没发出去的也记一笔（没有码，什么都对不上），好让「太频繁」对任何邮箱都一样。
+        _codes[key] = (deliver ? code : null, DateTime.UtcNow);
         if (!deliver) return;
         Console.WriteLine($"验证码 [{purpose}] {email}: {code}");
         CodeSent?.Invoke(email, code);

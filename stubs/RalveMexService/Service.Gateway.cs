@@ -188,7 +188,7 @@ public sealed partial class Service
         }
         q.PointsAvailable = a.PointsAvailable;
         q.PointsUsed = Math.Min(a.PointsAvailable, price); // 1 积分抵 1 美分
-        q.PriceCents = price - q.PointsUsed;
+        q.PriceCents = price; // 优惠后、积分前；实付只在订单的 cash_cents 里
         return q;
     }
 
@@ -196,14 +196,15 @@ public sealed partial class Service
     {
         if (PayMethods.All(m => m.Code != method)) throw new IpcException(ErrCode.BadArg, "不支持这种支付方式。");
         var q = Quote(a, code);
-        q.CashCents = q.PriceCents;
+        q.CashCents = q.PriceCents - q.PointsUsed;
         a.PointsAvailable -= q.PointsUsed; // 下单时先扣住，撤销时退回
+        if (q.PointsUsed > 0) a.Statement.Add(new StatementRow { AtMs = Now, Points = -q.PointsUsed, Note = "下单抵扣" });
         var id = "o" + RandomNumberGenerator.GetHexString(8, lowercase: true);
         var o = new OrderView { Id = id, Status = "pending", Quote = q };
         if (method == "usdt")
         {
             o.Address = "T" + RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz123456789", 33);
-            o.AmountText = $"{q.PriceCents / 100m:0.00} USDT";
+            o.AmountText = $"{q.CashCents / 100m:0.00} USDT";
         }
         else o.PayUrl = $"https://pay.example/checkout/{id}";
         a.Orders.Add(o);
@@ -218,6 +219,7 @@ public sealed partial class Service
         if (o.Status != "pending") throw new IpcException(ErrCode.BadArg, "这张订单已经不能撤销了。");
         o.Status = "cancelled";
         a.PointsAvailable += o.Quote.PointsUsed;
+        if (o.Quote.PointsUsed > 0) a.Statement.Add(new StatementRow { AtMs = Now, Points = o.Quote.PointsUsed, Note = "订单撤销，积分退回" });
         return new CancelOrderResponse { PointsReturned = o.Quote.PointsUsed };
     }
 

@@ -18,7 +18,7 @@ public sealed partial class Service
 
     readonly object _lock = new();
     readonly Status _status = new() { SvcVersion = Version, Device = ThisDevice, Mode = "all", Apps = [] };
-    readonly Dictionary<string, (string Code, DateTime At)> _codes = new();
+    readonly Dictionary<string, (string? Code, DateTime At)> _codes = new();
     readonly string _latest;
     readonly bool _required;
     Account? _me;
@@ -50,6 +50,7 @@ public sealed partial class Service
     {
         _latest = latest ?? Version;
         _required = required;
+        _status.UpdateRequired = Update().Required;
         Seed();
     }
 
@@ -169,14 +170,14 @@ public sealed partial class Service
 
     // ---- 外面的世界（控制台行和测试都调这些） ----
 
-    /// 一次被拦下的访问。实时保护没在工作时什么都不发生，返回 false。
+    /// 一次被拦下的访问。实时保护没在工作、或这个网站放行过时什么都不发生，返回 false。
     public bool Block(string site, int cat)
     {
         lock (_lock)
         {
-            if (!_status.ProtectActive) return false;
+            if (!_status.ProtectActive || _allowed.Contains(site)) return false;
             var at = Now;
-            _sites.Insert(0, new ProtectSite { Site = site, Cat = cat, At = at, Allowed = _allowed.Contains(site) });
+            _sites.Insert(0, new ProtectSite { Site = site, Cat = cat, At = at });
             _week[6]++;
             Event?.Invoke(Evt.Blocked, new BlockedEvent { Site = site, Cat = cat, At = at });
             PushStatus();

@@ -221,7 +221,7 @@ public sealed class JobTests
 
         await s.App.SetAutoConnectAsync(true);
         await s.App.SetRoutingAsync("apps", [@"C:\Apps\game.exe"]);
-        Assert.True(s.App.Status.AutoConnect);
+        Assert.True(s.App.Status.AutoConnect && s.App.Status.UpdateRequired);
         Assert.Equal(("apps", @"C:\Apps\game.exe"), (s.App.Status.Mode, s.App.Status.Apps!.Single()));
 
         var posted = await s.App.SupportAddAsync("连不上香港线路");
@@ -236,11 +236,12 @@ public sealed class JobTests
         await s.SignInSeedAsync();
         var quote = await s.App.GatewayAsync<QuoteView>("POST", "/v1/orders/quote", new { plan_code = "pro-month" });
         Assert.NotNull(quote!.Upgrade);
-        // 20 天 × 每月差 4 美元 ≈ 2.66 美元，500 积分够抵。
-        Assert.Equal((266L, 0L), (quote.PointsUsed, quote.PriceCents));
+        // 20 天 × 每月差 4 美元 ≈ 2.66 美元，500 积分够抵：报价是积分前的价，实付在订单里。
+        Assert.Equal((266L, 266L, 0L), (quote.PointsUsed, quote.PriceCents, quote.CashCents));
 
         var order = await s.App.GatewayAsync<OrderView>("POST", "/v1/orders", new { plan_code = "pro-month", method = "usdt" });
-        Assert.NotNull(order!.Address);
+        Assert.Equal((0L, "0.00 USDT"), (order!.Quote.CashCents, order.AmountText));
+        Assert.NotNull(order.Address);
         Assert.Equal("pending", (await s.App.GatewayAsync<OrderView>("GET", "/v1/orders/" + order.Id))!.Status);
 
         Assert.True(s.Svc.MarkPaid(order.Id));
@@ -250,7 +251,8 @@ public sealed class JobTests
         Assert.Equal(5, s.App.KnownDeviceLimit);
 
         var second = await s.App.GatewayAsync<OrderView>("POST", "/v1/orders", new { plan_code = "pack-50", method = "alipay" });
-        var back = await s.App.GatewayAsync<CancelOrderResponse>("POST", $"/v1/orders/{second!.Id}/cancel", null);
+        Assert.Equal(second!.Quote.PriceCents - (500 - 266), second.Quote.CashCents);
+        var back = await s.App.GatewayAsync<CancelOrderResponse>("POST", $"/v1/orders/{second.Id}/cancel", null);
         Assert.Equal(500 - 266, back!.PointsReturned);
         Assert.Equal("cancelled", (await s.App.GatewayAsync<OrderView>("GET", "/v1/orders/" + second.Id))!.Status);
     }
