@@ -223,10 +223,11 @@ public sealed partial class AppState : INotifyPropertyChanged
         await RefreshAccountAsync();
     }
 
-    public Task ForgotAsync(string email) => Demo ? Task.CompletedTask : CallAsync(Cmd.Forgot, new { email });
+    public Task ForgotAsync(string email, CancellationToken ct = default)
+        => Demo ? Task.CompletedTask : CallAsync(Cmd.Forgot, new { email }, ct);
 
-    public Task ResetPasswordAsync(string email, string code, string password)
-        => Demo ? Task.CompletedTask : CallAsync(Cmd.Reset, new { email, code, password });
+    public Task ResetPasswordAsync(string email, string code, string password, CancellationToken ct = default)
+        => Demo ? Task.CompletedTask : CallAsync(Cmd.Reset, new { email, code, password }, ct);
 
     public async Task LogoutAsync()
     {

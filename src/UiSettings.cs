@@ -36,7 +36,8 @@ public sealed class UiSettings
             if (File.Exists(File_))
                 return JsonSerializer.Deserialize<UiSettings>(File.ReadAllText(File_)) ?? new();
         }
-        catch { }
+        // An unreadable ui.json is not a first run: the autostart choice in it stays untouched.
+        catch { return new UiSettings(); }
         FirstRun = true;
         return new UiSettings();
     }

@@ -172,6 +172,7 @@ public partial class RegisterView : UserControl
 
     async void OnRegister(object sender, RoutedEventArgs e)
     {
+        if (!Go.IsEnabled) return;   // Enter while the last sign-up is still running
         ClearErrors();
         var email = Email.Text.Trim();
         var code = Code.Text.Trim();
@@ -195,9 +196,10 @@ public partial class RegisterView : UserControl
             AppState.Current.FriendInviteCode = "";
             // Clears the password from the box once it has been sent.
             Secret.Clear();
-            // Demo mode has no live state to reload.
+            // Demo mode has no live state to reload. The account exists now, so a failed reload
+            // is left to the status events and does not keep the person on sign-up.
             if (!AppState.Current.Demo)
-                await AppState.Current.RefreshAsync();
+                try { await AppState.Current.RefreshAsync(); } catch { }
             if (Window.GetWindow(this) is MainWindow m) m.GoHome();
         }
         catch (IpcException ex) { ShowError(Say(ex)); }

@@ -65,8 +65,8 @@ public partial class ResetView : UserControl
 
     void OnSecretKey(object sender, KeyEventArgs e)
     {
-        // Enter submits the new password, the same as the button.
-        if (e.Key == Key.Enter) ResetAsync();
+        // Enter submits the new password, the same as the button, unless a reset is still running.
+        if (e.Key == Key.Enter && Go.IsEnabled) ResetAsync();
     }
 
     void OnBack(object sender, RoutedEventArgs e)
@@ -86,7 +86,7 @@ public partial class ResetView : UserControl
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            await AppState.Current.ForgotAsync(email);
+            await AppState.Current.ForgotAsync(email, cts.Token);
             // Same wording whether or not the address is registered — by design.
             Ok("发出去了。如果这个邮箱注册过，几分钟内会收到验证码 —— 记得看一眼垃圾邮件。");
             StartCooldown();
@@ -119,7 +119,7 @@ public partial class ResetView : UserControl
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            await AppState.Current.ResetPasswordAsync(email, code, secret);
+            await AppState.Current.ResetPasswordAsync(email, code, secret, cts.Token);
             if (Window.GetWindow(this) is MainWindow m)
                 m.GoLogin(email, note: "密码改好了，用新密码登录。");
         }

@@ -54,6 +54,7 @@ public partial class VerifyEmailWindow : Window
 
     async void OnVerify(object sender, RoutedEventArgs e)
     {
+        if (!VerifyBtn.IsEnabled) return;   // Enter while the last check is still running
         var code = CodeBox.Text.Trim();
         if (!GrowthCopy.IsCode(code)) { Note.Text = "验证码是 6 位数字。"; return; }
         await Run(VerifyBtn, "done", async () =>

@@ -92,6 +92,9 @@ public sealed class JobTests
         Assert.Equal("me@example.com", s.App.Status.Email);
 
         // 忘记密码：任何邮箱都是同一个回答；只有注册过的才收到验证码。
+        // 页面的 40 秒期限要传到管道上：取消了的请求不等回答。
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => s.App.ForgotAsync("me@example.com", new CancellationToken(true)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => s.App.ResetPasswordAsync("me@example.com", "000000", "brand-new-pass", new CancellationToken(true)));
         await s.App.ForgotAsync("ghost@example.com");
         await s.App.ForgotAsync("me@example.com");
         Assert.Throws<KeyNotFoundException>(() => s.CodeFor("ghost@example.com"));
