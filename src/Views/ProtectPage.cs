@@ -10,12 +10,10 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using RalveMex.Growth;
 using RalveMex.Ipc;
-using MwButton = System.Windows.Controls.Button;
 using Path = System.Windows.Shapes.Path;
 using StackPanel = System.Windows.Controls.StackPanel;
 using Button = System.Windows.Controls.Button;
 using Orientation = System.Windows.Controls.Orientation;
-using NavButton = System.Windows.Controls.Button;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 namespace RalveMex.Views
 {
@@ -288,7 +286,7 @@ namespace RalveMex.Views
 
         FrameworkElement OffCard()
         {
-            var b = new MwButton { Content = "开启", Height = 32, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center };
+            var b = new Button { Content = "开启", Height = 32, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center };
             b.SetResourceReference(StyleProperty, "PrimaryButton");
             AutomationProperties.SetAutomationId(b, "ProtectOffCardOn");
             b.Click += async (_, _) => await FlipAsync();
@@ -369,7 +367,7 @@ namespace RalveMex.Views
             right.Children.Add(ProtectUi.Label("威胁统计", "只存在这台电脑上"));
             right.Children.Add(Stats());
 
-            // 两栏 1.25fr : 1 + 18px gap，和 §4.8.2 "grid-template-columns: 1.25fr 1fr; gap: 18px" 一致。
+            // 两栏 1.25fr : 1，中间隔 18px。
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.25, GridUnitType.Star) });
             // The 18 px middle column is the gap. The left stack stays in column 0 by default and
@@ -504,7 +502,7 @@ namespace RalveMex.Views
             row.Children.Add(states);
             Grid.SetColumn(sw, 1);
             row.Children.Add(sw);
-            var toggle = new MwButton { Content = row, MinHeight = 56 };
+            var toggle = new Button { Content = row, MinHeight = 56 };
             toggle.SetResourceReference(StyleProperty, "ListRow");
             AutomationProperties.SetAutomationId(toggle, "ProtectSwitch");
             AutomationProperties.SetName(toggle, "开启实时保护");
@@ -516,10 +514,8 @@ namespace RalveMex.Views
                 block.Children.Add(new Border { Height = 16 });
                 block.Children.Add(ProtectUi.Label("何时启用实时保护？"));
                 var opts = new StackPanel { Margin = new Thickness(2) };
-                foreach (var (key, name, desc2) in ProtectCopy.Modes)
+                foreach (var (mode, name, desc2) in ProtectCopy.Modes)
                 {
-                    // Each lambda captures its own copy of the key.
-                    var mode = key;
                     opts.Children.Add(ProtectUi.Option(name, desc2, Mode == mode,
                         async () => await SetModeAsync(mode), $"ProtectMode_{mode}"));
                 }
@@ -552,7 +548,7 @@ namespace RalveMex.Views
 
         // ---- 已拦截的网站 ----
 
-        /// 同一格式用于表头和每一行，按 1.6fr、0.7fr、0.8fr、0.55fr 与 §4.8.4 一致。
+        /// 同一格式用于表头和每一行，按 1.6fr、0.7fr、0.8fr、0.55fr。
         static readonly GridLength[] Cols = { new(1.6, GridUnitType.Star), new(0.7, GridUnitType.Star), new(0.8, GridUnitType.Star), new(0.55, GridUnitType.Star) };
 
         static Grid TableRow(params TextBlock[] cells)
@@ -593,8 +589,8 @@ namespace RalveMex.Views
             }
 
             var body = new StackPanel();
-            // §4.8.4: 名单面板表头样式与行同表格，不套 PageTitle/Muted。
-            // TextTertiaryBrush 是 §4.8.4 的 list-header 色。
+            // 名单面板表头样式与行同表格，不套 PageTitle/Muted。
+            // TextTertiaryBrush 是表头的颜色。
             var head = TableRow(
                 ProtectUi.Text("网址", 11.5, "TextTertiaryBrush"),
                 ProtectUi.Text("类别", 11.5, "TextTertiaryBrush"),
@@ -614,7 +610,7 @@ namespace RalveMex.Views
                     ProtectUi.Text(ProtectCopy.CategoryName(s.Cat), 13, "TextSecondaryBrush"),
                     ProtectUi.Text(ProtectCopy.TimeText(s.At, now), 13, "TextTertiaryBrush"),
                     ProtectUi.StateText(s.Allowed ? "已放行" : "已拦截", s.Allowed ? "TextTertiaryBrush" : "TextSecondaryBrush"));
-                var cell = new MwButton
+                var cell = new Button
                 {
                     Content = row,
                     Padding = new Thickness(13, 11, 13, 11),
@@ -634,7 +630,7 @@ namespace RalveMex.Views
             Add(ProtectUi.Card(body, new Thickness(4)));
 
             Gap(12);
-            var clear = new MwButton { Content = "删除全部记录", Height = 30, FontSize = 12.5, HorizontalAlignment = HorizontalAlignment.Right };
+            var clear = new Button { Content = "删除全部记录", Height = 30, FontSize = 12.5, HorizontalAlignment = HorizontalAlignment.Right };
             clear.SetResourceReference(StyleProperty, "DangerButton");
             AutomationProperties.SetAutomationId(clear, "ProtectClear");
             clear.Click += async (_, _) => await ClearAsync();
@@ -760,10 +756,10 @@ namespace RalveMex.Views
             Add(block);
         }
 
-        internal static MwButton Btn(string text, string style, System.Action onClick, string id)
+        internal static Button Btn(string text, string style, System.Action onClick, string id)
         {
             // Buttons with no handler are disabled, not merely inert.
-            var b = new MwButton { Content = text, Margin = new Thickness(0, 0, 12, 0), IsEnabled = onClick != null };
+            var b = new Button { Content = text, Margin = new Thickness(0, 0, 12, 0), IsEnabled = onClick != null };
             b.SetResourceReference(StyleProperty, style);
             AutomationProperties.SetAutomationId(b, id);
             if (onClick != null) b.Click += (_, _) => onClick();
