@@ -102,8 +102,8 @@ public static class Feedback
             total += SampleRate * ms / 1000;
         }
 
-        using var ms2 = new MemoryStream();
-        using (var w = new BinaryWriter(ms2))
+        using var wav = new MemoryStream();
+        using (var w = new BinaryWriter(wav))
         {
             // Byte count of the sample data: e.g. 90 ms + 130 ms at 44100 Hz is 3969 + 5733 = 9702
             // samples, 19404 bytes.
@@ -142,7 +142,7 @@ public static class Feedback
             }
 
             w.Flush();
-            return ms2.ToArray();
+            return wav.ToArray();
         }
     }
 }

@@ -325,8 +325,8 @@ public partial class MainWindow : Window
         // With a single pack, confirming returns 1, and packs[^1] is then that same pack. A result
         // of 0 means the user cancelled, and nothing happens.
         var choice = packs.Length == 1
-            ? (DalnolixDialog.Ask(this, "加流量包", detail, "取消", KAct(packs[0])) ? 1 : 0)
-            : DalnolixDialog.Pick(this, "加流量包", detail, KAct(packs[0]), KAct(packs[^1]));
+            ? (DalnolixDialog.Ask(this, "加流量包", detail, "取消", PackLabel(packs[0])) ? 1 : 0)
+            : DalnolixDialog.Pick(this, "加流量包", detail, PackLabel(packs[0]), PackLabel(packs[^1]));
         TrafficPackView? pack = choice == 1 ? packs[^1]
             : choice == 2 ? packs[0]
             : null;
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
         GoPay(pack.AsPlan(), data?.PayMethods ?? []);
     }
 
-    static string KAct(TrafficPackView k) => $"+{k.Gb} GB · {UsdText.Of(k.AmountCents)}";
+    static string PackLabel(TrafficPackView k) => $"+{k.Gb} GB · {UsdText.Of(k.AmountCents)}";
 
     public void GoPay(PlanView plan, PayMethodView[] methods)
     {

@@ -19,7 +19,7 @@ public sealed class UiSettings
     [JsonPropertyName("friend_invite")] public string? FriendInvite { get; set; }
 
     static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalveMex");
-    static string File_ => Path.Combine(Dir, "ui.json");
+    static string FilePath => Path.Combine(Dir, "ui.json");
 
     /// <summary>
     /// Loaded once on first use; later edits go to this one shared object.
@@ -33,8 +33,8 @@ public sealed class UiSettings
     {
         try
         {
-            if (File.Exists(File_))
-                return JsonSerializer.Deserialize<UiSettings>(File.ReadAllText(File_)) ?? new();
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<UiSettings>(File.ReadAllText(FilePath)) ?? new();
         }
         // An unreadable ui.json is not a first run: the autostart choice in it stays untouched.
         catch { return new UiSettings(); }
@@ -64,11 +64,11 @@ public sealed class UiSettings
         try
         {
             Directory.CreateDirectory(Dir);
-            var tmp = File_ + ".tmp";
+            var tmp = FilePath + ".tmp";
             // Writes to a temp file and then replaces ui.json, so a crash mid-write never leaves a
             // half-written settings file.
             File.WriteAllText(tmp, JsonSerializer.Serialize(this));
-            File.Move(tmp, File_, true);
+            File.Move(tmp, FilePath, true);
         }
         catch { }
     }
