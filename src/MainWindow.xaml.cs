@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             EvictedPage.Show(ev, AppState.Current.KnownDeviceLimit, AppState.Current.KnownPlan);
             Show("evicted");
         };
-        AppState.Current.AuthLost += email => GoLogin(email, "登录已失效，请重新登录。", false);
+        AppState.Current.AuthLost += email => GoLogin(email, DeviceUi.ExpiredLogin, false);
         Activated += (_, _) =>
         {
             // lastAccount starts at DateTime.MinValue, so the first activation always refreshes.
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
         if (tag == "protect") Protect.Open("main");
     }
 
-    /// <summary>切到「分流代理」页并打开指定分页</summary>
+    /// <summary>切到「保护」页并打开指定分页</summary>
     public void GoProtect(string sub = "main")
     {
         NavProtect.IsChecked = true;

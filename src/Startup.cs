@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace RalveMex;
 
 /// <summary>
-/// 现在启动状态
+/// 开机自动启动：当前用户的 Run 键。
 /// </summary>
 public static class Startup
 {

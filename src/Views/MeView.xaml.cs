@@ -179,7 +179,7 @@ public partial class MeView : UserControl
                 return;
             }
 
-            // 能就地装就别法进浏览器——沿用"一步做完不让用户再手动一次"的口径。
+            // 能就地装就别扔进浏览器——沿用"一步做完不让用户再手动一次"的口径。
             if (u.Staged)
             {
                 if (MessageBox.Show(

@@ -43,7 +43,7 @@ public partial class MessagesView : UserControl
         }
         catch (IpcException ex)
         {
-            Empty.Text = ex.Code == "auth_required" ? "请先登录。" : ex.Message;
+            Empty.Text = ex.Code == ErrCode.AuthRequired ? "请先登录。" : ex.Message;
         }
         catch
         {
